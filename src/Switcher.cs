@@ -49,7 +49,7 @@ namespace Quickdraw
                 // arriving after the list shrank.
                 if (_state != State.Shown || i < 0 || i >= _items.Count) return;
                 _sel = i;
-                _wheel.SetSelected(i, animate: false);
+                _wheel.SetSelected(i, fromKeyboard: false);
             };
             _wheel.CommitRequested += Commit;
             _wheel.CancelRequested += Cancel;
@@ -124,7 +124,7 @@ namespace Quickdraw
             _sel = ((_sel + delta) % n + n) % n;    // wraps around both ends
             // Stepping during the delay shows the wheel at once instead of waiting for the timer.
             if (_state == State.Pending) Show();
-            else _wheel.SetSelected(_sel, animate: true);
+            else _wheel.SetSelected(_sel, fromKeyboard: true);
         }
 
         void Commit(int index)

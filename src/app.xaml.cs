@@ -221,7 +221,7 @@ namespace Quickdraw
             var mi = new Native.MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<Native.MONITORINFO>() };
             Native.GetMonitorInfo(Native.MonitorFromPoint(new Native.POINT { X = 0, Y = 0 }, Native.MONITOR_DEFAULTTOPRIMARY), ref mi);
             var wheel = new WheelWindow();
-            var items = WindowEnumerator.Enumerate(wheel.Handle, Native.GetForegroundWindow());
+            var items = WindowEnumerator.Enumerate(wheel.Handle, Native.GetForegroundWindow(), null);
             var shot = ScreenCapture.Capture(mi.rcMonitor, 4);
             // With no windows the index clamps to 0.
             wheel.RenderToFile(shot, items, Util.Clamp(selected, 0, Math.Max(0, items.Count - 1)), Settings.Load(), path);
@@ -284,7 +284,7 @@ namespace Quickdraw
             // height (320×200). Both are 16:10.
             var shot = new ScreenShot(MakePreview(1280, 800, ref d), MakePreview(320, 200, ref d));
             new WheelWindow().RenderToFile(shot, items, Math.Min(1, items.Count - 1), new Settings(), path,
-                scale: 2, previewOverride: d.preview);
+                scale: 2, preview: d.preview);
         }
 
         // Desktop stand-in for the demo: the supplied preview image, or a plain gradient.
