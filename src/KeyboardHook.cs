@@ -42,13 +42,14 @@ namespace Quickdraw
             new Thread(() =>
             {
                 _threadId = Native.GetCurrentThreadId();
-                _hook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, _proc, Native.GetModuleHandle(null), 0);
-                if (_hook == IntPtr.Zero) Log.Error("keyboard hook not installed, error " + Marshal.GetLastWin32Error());
+                IntPtr hook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, _proc, Native.GetModuleHandle(null), 0);
+                if (hook == IntPtr.Zero) Log.Error("keyboard hook not installed, error " + Marshal.GetLastWin32Error());
+                _hook = hook;
                 ready.Set();
-                if (_hook == IntPtr.Zero) return;
+                if (hook == IntPtr.Zero) return;
                 // Windows calls the hook while this thread waits in GetMessage; WM_QUIT ends it.
                 while (Native.GetMessage(out _, IntPtr.Zero, 0, 0) > 0) { }
-                Native.UnhookWindowsHookEx(_hook);
+                Native.UnhookWindowsHookEx(hook);
             }) { IsBackground = true, Name = "Quickdraw keyboard hook" }.Start();
             ready.Wait();
         }
