@@ -26,9 +26,10 @@ namespace Quickdraw
         static string ShortcutPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppName + ".lnk");
 
-        /// <summary>Windows paths compare case-insensitively.</summary>
+        /// <summary>Whether this process is the installed exe.</summary>
         public static bool IsRunningInstalled => IsInstalledExe(Util.ExePath);
 
+        /// <summary>Windows paths compare case-insensitively.</summary>
         static bool IsInstalledExe(string path) =>
             string.Equals(Path.GetFullPath(path), InstalledExe, StringComparison.OrdinalIgnoreCase);
 
