@@ -88,9 +88,12 @@ namespace Quickdraw
         internal void Present(ScreenShot shot, Native.RECT mon, List<WindowItem> items, int selected, Settings s)
         {
             // Every Present and Dismiss bumps the session, so reveal and animation callbacks
-            // captured with an older number return without acting.
+            // captured with an older number return without acting. A reveal still waiting from an
+            // earlier Present is stopped here, before its handlers are replaced, so its callback
+            // can't later stop the new wait.
             _session++;
             _s = s; _items = items; _sel = selected; _popped = false; _revealedAt = 0; _anchor = null;
+            StopRevealWait();
             UnregisterThumb();
 
             // A held animation value would override the local value, so the animation is removed
