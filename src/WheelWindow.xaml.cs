@@ -377,9 +377,8 @@ namespace Quickdraw
                         FontSize = 11.5, FontWeight = isSel ? FontWeights.SemiBold : FontWeights.Normal,
                         Foreground = isSel ? Brushes.White : TextDim, IsHitTestVisible = false,
                     };
-                    // This evaluates to p.Y + sz/2 - 6, which places the label 4 DIP below the
-                    // icon's bottom edge at p.Y + sz/2 - 10.
-                    Place(lbl, p.X - 56, p.Y + sz / 2 - sz / 2 + sz - sz + (sz / 2) - 6);
+                    // The label sits 4 DIP below the icon's bottom edge at p.Y + sz/2 - 10.
+                    Place(lbl, p.X - 56, p.Y + sz / 2 - 6);
 
                     if (it.Minimized)
                         Place(new System.Windows.Shapes.Rectangle { Width = 14, Height = 2, Fill = TextFaint, RadiusX = 1, RadiusY = 1, IsHitTestVisible = false }, p.X - 7, p.Y + sz / 2 + 12);
