@@ -42,11 +42,7 @@ namespace Quickdraw
 
             string name = null;
             ImageSource icon = null;
-            if (aumid != null)
-            {
-                var (n, ic) = FromShellItem("shell:AppsFolder\\" + aumid);
-                (name, icon) = (n, ic);
-            }
+            if (aumid != null) (name, icon) = FromShellItem("shell:AppsFolder\\" + aumid);
             if (exePath != null)
             {
                 // ??= keeps whatever the shell already supplied; exe-based values only fill gaps.
