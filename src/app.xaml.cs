@@ -161,7 +161,7 @@ namespace Quickdraw
                 catch (Exception ex) { Log.Error(ex); }
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
-            Log.Info("started 1.0.1 from " + Util.ExePath);
+            Log.Info("started " + Util.Version + " from " + Util.ExePath);
         }
 
         void SayHello()
