@@ -26,6 +26,6 @@ namespace Quickdraw
         /// <summary>
         /// Monotonic milliseconds, unaffected by changes to the wall clock.
         /// </summary>
-        public static long NowMs => unchecked((long)(Stopwatch.GetTimestamp() * 1000L / Stopwatch.Frequency));
+        public static long NowMs => unchecked(Stopwatch.GetTimestamp() * 1000L / Stopwatch.Frequency);
     }
 }
