@@ -227,12 +227,10 @@ namespace Quickdraw
             wheel.RenderToFile(shot, items, Util.Clamp(selected, 0, Math.Max(0, items.Count - 1)), Settings.Load(), path);
         }
 
-        struct DemoData { public BitmapSource preview; }
-
         static void RenderDemo(string path, string previewPath)
         {
             // Sample open-window set with real icons and places so the composite is also a real-usage render.
-            var d = new DemoData();
+            BitmapSource preview = null;
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string sys = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
@@ -277,25 +275,25 @@ namespace Quickdraw
                 bi.UriSource = new Uri(System.IO.Path.GetFullPath(previewPath));
                 bi.EndInit();
                 bi.Freeze();
-                d.preview = bi;
+                preview = bi;
             }
 
             // The same backdrop rendered at 1280×800 and again at a quarter of that width and
             // height (320×200). Both are 16:10.
-            var shot = new ScreenShot(MakePreview(1280, 800, ref d), MakePreview(320, 200, ref d));
+            var shot = new ScreenShot(MakePreview(1280, 800, preview), MakePreview(320, 200, preview));
             new WheelWindow().RenderToFile(shot, items, Math.Min(1, items.Count - 1), new Settings(), path,
-                scale: 2, preview: d.preview);
+                scale: 2, preview: preview);
         }
 
         // Desktop stand-in for the demo: the supplied preview image, or a plain gradient.
-        static BitmapSource MakePreview(int w, int h, ref DemoData d)
+        static BitmapSource MakePreview(int w, int h, BitmapSource preview)
         {
             var visual = new DrawingVisual();
             using (var dc = visual.RenderOpen())
             {
                 var rect = new Rect(0, 0, w, h);
-                if (d.preview != null)
-                    dc.DrawImage(d.preview, rect);
+                if (preview != null)
+                    dc.DrawImage(preview, rect);
                 else
                     dc.DrawRectangle(new LinearGradientBrush(Color.FromRgb(20, 58, 52), Color.FromRgb(59, 30, 79), 35), null, rect);
             }
